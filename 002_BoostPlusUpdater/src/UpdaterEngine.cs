@@ -7,7 +7,7 @@ using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Web.Script.Serialization;
-using BoostPlusUpdate;
+using DorviRaUpdate;
 
 namespace BoostPlusUpdater {
     internal sealed class UpdaterEngine {
@@ -45,9 +45,9 @@ namespace BoostPlusUpdater {
                 throw new InvalidDataException("Updater job не содержит обязательную схему подписи v2.");
             // A launcher update must carry the launcher product id, and a game update must never
             // carry it.
-            if (targetKind == "launcher" && productId != "boostplus-launcher")
+            if (targetKind == "launcher" && productId != "dorvira-launcher")
                 throw new InvalidDataException("Обновление ядра содержит неверный product_id.");
-            if (targetKind == "game" && productId == "boostplus-launcher")
+            if (targetKind == "game" && productId == "dorvira-launcher")
                 throw new InvalidDataException("Игровое обновление содержит product_id ядра.");
             // Runs after root is set, because ValidateLauncherPath compares against root.
             var launcher = ValidateLauncherPath(job.launcher_path);
@@ -414,7 +414,7 @@ namespace BoostPlusUpdater {
             // Rooted paths, drive letters and any colon are rejected before splitting.
             if (string.IsNullOrWhiteSpace(relative) || Path.IsPathRooted(relative) || relative.IndexOf(':') >= 0)
                 throw new InvalidDataException("Небезопасный путь в manifest.");
-            var value = relative.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
+            var value = relative.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar);
             var segments = value.Split(Path.DirectorySeparatorChar);
             // Empty segments catch "a//b" and trailing separators. For example,
             // "cstrike/config.cfg" becomes "cstrike\config.cfg".
@@ -431,8 +431,8 @@ namespace BoostPlusUpdater {
             var value = relative.Replace('\\', '/').TrimStart('/');
             if (value.IndexOf('/') >= 0) return false;
             return value.Equals("ValsaLor.exe", StringComparison.OrdinalIgnoreCase)
-                || value.Equals("BoostPlusUpdater.exe", StringComparison.OrdinalIgnoreCase)
-                || value.Equals("BoostPlusBuildCatalog.json", StringComparison.OrdinalIgnoreCase);
+                || value.Equals("DorviRaUpdater.exe", StringComparison.OrdinalIgnoreCase)
+                || value.Equals("DorviRaBuildCatalog.json", StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace BoostPlusUpdater {
 
         /// <summary>
         /// The launcher must be named exactly ValsaLor.exe and sit under root or under
-        /// LocalApplicationData\Programs\BoostPlus.
+        /// LocalApplicationData\Programs\DorviRa.
         /// </summary>
         private string ValidateLauncherPath(string path) {
             if (string.IsNullOrWhiteSpace(path)) throw new InvalidDataException("Launcher path отсутствует.");
@@ -513,7 +513,7 @@ namespace BoostPlusUpdater {
             var underTarget = value.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             var embeddedUserLauncher = Path.GetFullPath(Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                "Programs", "BoostPlus")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                "Programs", "DorviRa")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var sameEmbeddedRoot = value.StartsWith(embeddedUserLauncher + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
             if (!underTarget && !sameEmbeddedRoot)
                 throw new InvalidDataException("Launcher path находится вне разрешённой папки BoostPlus.");
@@ -531,7 +531,7 @@ namespace BoostPlusUpdater {
             if (targetKind == "launcher") {
                 var embeddedUserLauncher = Path.GetFullPath(Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-                    "Programs", "BoostPlus")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+                    "Programs", "DorviRa")).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 if (!SamePath(root, embeddedUserLauncher) && !SamePath(root, launcherRoot))
                     throw new InvalidDataException("Обновление BoostPlus Core направлено в незарегистрированную папку.");
                 return;
@@ -674,7 +674,7 @@ namespace BoostPlusUpdater {
                     try { engine.SafeTargetPath(bad); throw new InvalidOperationException("Unsafe path was accepted: " + bad); }
                     catch (InvalidDataException) { }
                 }
-                if (!IsCoreBridgePath("BoostPlusUpdater.exe") || IsCoreBridgePath("ValsaLor.ini"))
+                if (!IsCoreBridgePath("DorviRaUpdater.exe") || IsCoreBridgePath("ValsaLor.ini"))
                     throw new InvalidOperationException("Game repair/core separation failed.");
                 var launcherJob = new UpdaterJob { root_path = temp, launcher_path = Path.Combine(temp, "ValsaLor.exe"), version = "3.1.2" };
                 var launcherEngine = new UpdaterEngine(launcherJob, _ => { throw new InvalidOperationException("Cleanup reporting must stay best-effort."); });
@@ -734,12 +734,14 @@ namespace BoostPlusUpdater {
                 File.SetAttributes(Path.Combine(readOnlyRollback, "MasterServer.vdf"), FileAttributes.ReadOnly);
                 var lockedRollback = Path.Combine(rollbackRoot, "20260101-000000");
                 // FileShare.None holds the lock so that deleting the oldest rollback fails, which
-                // must not stop pruning.
+                // must not stop pruning. Outside Windows an open file does not block its deletion,
+                // so there the oldest folder is pruned too.
+                var lockHolds = Environment.OSVersion.Platform == PlatformID.Win32NT;
                 using (File.Open(Path.Combine(lockedRollback, "MasterServer.vdf"), FileMode.Open, FileAccess.Read, FileShare.None)) {
                     engine.PruneRollbacks();
                     if (Directory.Exists(readOnlyRollback)
-                        || !Directory.Exists(lockedRollback)
-                        || new DirectoryInfo(rollbackRoot).GetDirectories().Length != 3)
+                        || Directory.Exists(lockedRollback) != lockHolds
+                        || new DirectoryInfo(rollbackRoot).GetDirectories().Length != (lockHolds ? 3 : 2))
                         throw new InvalidOperationException("Readonly/best-effort rollback pruning failed.");
                     if (File.ReadAllText(target, Encoding.UTF8) != "old"
                         || File.ReadAllText(clientVersion, Encoding.UTF8).Trim() != "3.0.0")
