@@ -183,7 +183,7 @@ namespace ValsaLor
         {
             ValidateCatalogEntry(entry, config.GetCatalogApiUri());
             if (!entry.CanInstall) throw new InvalidOperationException("Для этой сборки установка пока недоступна.");
-            string productId = BoostPlusUpdate.UpdateSecurity.RequireProductId(entry.id);
+            string productId = DorviRaUpdate.UpdateSecurity.RequireProductId(entry.id);
             var managedRoot = ManagedBuildRoot(productId);
             var existing = BuildDescriptor.FromRoot(managedRoot);
             // A valid build already at the managed path is returned as is, without downloading it
@@ -197,12 +197,12 @@ namespace ValsaLor
             Uri endpoint = config.GetBuildInstallApiUri(productId);
             // The install endpoint must share scheme, host and port with the catalog endpoint.
             EnsureSameOrigin(endpoint, config.GetCatalogApiUri());
-            BoostPlusUpdate.UpdateResponse response;
+            DorviRaUpdate.UpdateResponse response;
             using (TimeoutWebClient client = NewClient(15000))
             {
                 string url = AddQuery(endpoint.AbsoluteUri, "channel=" + Uri.EscapeDataString(config.UpdateChannel) + "&ts=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 string json = await client.DownloadStringTaskAsync(url);
-                response = new JavaScriptSerializer { MaxJsonLength = 4194304 }.Deserialize<BoostPlusUpdate.UpdateResponse>(json);
+                response = new JavaScriptSerializer { MaxJsonLength = 4194304 }.Deserialize<DorviRaUpdate.UpdateResponse>(json);
             }
             ValidateInstallResponse(response, productId, config.GetCatalogApiUri());
 
@@ -268,7 +268,7 @@ namespace ValsaLor
             if (catalog == null || catalog.schema_version != 1 || catalog.builds == null) throw new InvalidDataException("Неизвестная схема каталога BoostPlus.");
             if (requireCanonical && string.IsNullOrWhiteSpace(catalog.default_product_id))
                 throw new InvalidDataException("Live-каталог не содержит default_product_id.");
-            string defaultProductId = BoostPlusUpdate.UpdateSecurity.ResolveProductId(catalog.default_product_id, catalog.default_build_id, catalog.builds.Count > 0);
+            string defaultProductId = DorviRaUpdate.UpdateSecurity.ResolveProductId(catalog.default_product_id, catalog.default_build_id, catalog.builds.Count > 0);
             foreach (RemoteBuildEntry entry in catalog.builds)
             {
                 if (requireCanonical && string.IsNullOrWhiteSpace(entry.product_id))
@@ -293,8 +293,8 @@ namespace ValsaLor
         {
             string[] candidates =
             {
-                Path.Combine(currentRoot, "BoostPlusBuildCatalog.json"),
-                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BoostPlusBuildCatalog.json")
+                Path.Combine(currentRoot, "DorviRaBuildCatalog.json"),
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DorviRaBuildCatalog.json")
             };
             foreach (string candidate in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
             {
@@ -313,8 +313,8 @@ namespace ValsaLor
         private static void ValidateCatalogEntry(RemoteBuildEntry entry, Uri trustedCatalogUri)
         {
             if (entry == null) throw new InvalidDataException("Каталог содержит пустую сборку.");
-            string productId = BoostPlusUpdate.UpdateSecurity.ResolveProductId(entry.product_id, entry.id, true);
-            if (!BoostPlusUpdate.UpdateSecurity.IsValidProductId(productId) || string.IsNullOrWhiteSpace(entry.DisplayName))
+            string productId = DorviRaUpdate.UpdateSecurity.ResolveProductId(entry.product_id, entry.id, true);
+            if (!DorviRaUpdate.UpdateSecurity.IsValidProductId(productId) || string.IsNullOrWhiteSpace(entry.DisplayName))
                 throw new InvalidDataException("Каталог содержит некорректную сборку.");
             // Both id fields are overwritten with the resolved product id, so later code can
             // compare entry.id directly.
@@ -378,16 +378,16 @@ namespace ValsaLor
             string manifestPath = Path.Combine(extractRoot, "package-manifest.json");
             // Also rejects a manifest larger than 33554432 bytes (32 MiB).
             if (!File.Exists(manifestPath) || new FileInfo(manifestPath).Length > 33554432L) throw new InvalidDataException("Package manifest отсутствует.");
-            var manifest = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 }.Deserialize<BoostPlusUpdate.PackageManifest>(File.ReadAllText(manifestPath, Encoding.UTF8));
+            var manifest = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 }.Deserialize<DorviRaUpdate.PackageManifest>(File.ReadAllText(manifestPath, Encoding.UTF8));
             // Requires schema 2, product type exactly "game" (case-sensitive, unlike the catalog),
             // the requested product id resolved from product_id or build_id, and the version from
             // the signed response.
             if (manifest == null || manifest.schema_version != 2 || !string.Equals(manifest.product_type, "game", StringComparison.Ordinal) ||
-                !BoostPlusUpdate.UpdateSecurity.ResolveProductId(manifest.product_id, manifest.build_id, true).Equals(productId, StringComparison.Ordinal) ||
+                !DorviRaUpdate.UpdateSecurity.ResolveProductId(manifest.product_id, manifest.build_id, true).Equals(productId, StringComparison.Ordinal) ||
                 manifest.version != version || manifest.files == null)
                 throw new InvalidDataException("Package manifest не соответствует выбранной сборке.");
             var fileSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (BoostPlusUpdate.RepairFile file in manifest.files)
+            foreach (DorviRaUpdate.RepairFile file in manifest.files)
             {
                 token.ThrowIfCancellationRequested();
                 ValidateRepairFile(file);
@@ -414,11 +414,11 @@ namespace ValsaLor
         /// scheme, a size in (0, 2 GiB], a 64-character hash, a package URL on the catalog origin,
         /// and finally the v2 signature.
         /// </summary>
-        private static void ValidateInstallResponse(BoostPlusUpdate.UpdateResponse response, string productId, Uri trustedOrigin)
+        private static void ValidateInstallResponse(DorviRaUpdate.UpdateResponse response, string productId, Uri trustedOrigin)
         {
             if (response == null || !response.available || response.package == null || response.package.kind != "full")
                 throw new InvalidDataException("Сервер не предоставил полный пакет установки.");
-            if (!BoostPlusUpdate.UpdateSecurity.ResolveProductId(response.product_id, response.build_id, true).Equals(productId, StringComparison.Ordinal))
+            if (!DorviRaUpdate.UpdateSecurity.ResolveProductId(response.product_id, response.build_id, true).Equals(productId, StringComparison.Ordinal))
                 throw new InvalidDataException("Сервер вернул пакет другой сборки.");
             if (!string.Equals(response.signature_scheme, "dual-v1-v2", StringComparison.Ordinal))
                 throw new InvalidDataException("Сервер не объявил обязательную схему подписи v2.");
@@ -428,11 +428,11 @@ namespace ValsaLor
             Uri packageUri;
             if (!Uri.TryCreate(response.package.url, UriKind.Absolute, out packageUri)) throw new InvalidDataException("Некорректный URL пакета.");
             EnsureSameOrigin(packageUri, trustedOrigin);
-            if (!BoostPlusUpdate.UpdateSecurity.VerifyPackageV2(response, productId))
+            if (!DorviRaUpdate.UpdateSecurity.VerifyPackageV2(response, productId))
                 throw new InvalidDataException("Подпись v2 установочного пакета недействительна.");
         }
 
-        private static void ValidateRepairFile(BoostPlusUpdate.RepairFile file)
+        private static void ValidateRepairFile(DorviRaUpdate.RepairFile file)
         {
             if (file == null || string.IsNullOrWhiteSpace(file.path) || file.size_bytes < 0 || file.size_bytes > MaximumExpandedBytes || string.IsNullOrWhiteSpace(file.sha256) || file.sha256.Length != 64)
                 throw new InvalidDataException("Package manifest содержит некорректный файл.");
@@ -478,7 +478,7 @@ namespace ValsaLor
         private string ManagedBuildRoot(string productId)
         {
             string normalizedRoot = Path.GetFullPath(buildsRoot).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string candidate = Path.GetFullPath(Path.Combine(normalizedRoot, BoostPlusUpdate.UpdateSecurity.RequireProductId(productId)));
+            string candidate = Path.GetFullPath(Path.Combine(normalizedRoot, DorviRaUpdate.UpdateSecurity.RequireProductId(productId)));
             if (!candidate.StartsWith(normalizedRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Небезопасный путь сборки.");
             return candidate;
         }
@@ -672,7 +672,7 @@ namespace ValsaLor
         /// </summary>
         private static void ValidateFile(string path, long size, string sha256)
         {
-            if (!File.Exists(path) || new FileInfo(path).Length != size || !BoostPlusUpdate.UpdateSecurity.FixedTimeEquals(BoostPlusUpdate.UpdateSecurity.FileSha256(path), (sha256 ?? string.Empty).ToLowerInvariant()))
+            if (!File.Exists(path) || new FileInfo(path).Length != size || !DorviRaUpdate.UpdateSecurity.FixedTimeEquals(DorviRaUpdate.UpdateSecurity.FileSha256(path), (sha256 ?? string.Empty).ToLowerInvariant()))
                 throw new InvalidDataException("Файл не совпадает с подписанным manifest: " + Path.GetFileName(path));
         }
 
@@ -749,9 +749,9 @@ namespace ValsaLor
                 var files = Directory.GetFiles(packagePayload, "*", SearchOption.AllDirectories).Select(path =>
                 {
                     string relative = path.Substring(packagePayload.Length + 1).Replace('\\', '/');
-                    return new BoostPlusUpdate.RepairFile { path = relative, size_bytes = new FileInfo(path).Length, sha256 = BoostPlusUpdate.UpdateSecurity.FileSha256(path), url = string.Empty };
+                    return new DorviRaUpdate.RepairFile { path = relative, size_bytes = new FileInfo(path).Length, sha256 = DorviRaUpdate.UpdateSecurity.FileSha256(path), url = string.Empty };
                 }).ToList();
-                var manifest = new BoostPlusUpdate.PackageManifest { schema_version = 2, product_id = "test-build", product_type = "game", version = "9.9.9", files = files, delete = new List<string>(), preserve_if_exists = new List<string> { "cstrike/config.cfg" } };
+                var manifest = new DorviRaUpdate.PackageManifest { schema_version = 2, product_id = "test-build", product_type = "game", version = "9.9.9", files = files, delete = new List<string>(), preserve_if_exists = new List<string> { "cstrike/config.cfg" } };
                 File.WriteAllText(Path.Combine(packageSource, "package-manifest.json"), new JavaScriptSerializer().Serialize(manifest), new UTF8Encoding(false));
                 string packagePath = Path.Combine(temp, "test-build.zip");
                 // false zips only the folder's contents, so entries are package-manifest.json and
@@ -786,7 +786,7 @@ namespace ValsaLor
                 { "product", product },
                 { "version", version }
             };
-            File.WriteAllText(Path.Combine(root, "BoostPlusBuild.json"), new JavaScriptSerializer().Serialize(build), new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(root, "DorviRaBuild.json"), new JavaScriptSerializer().Serialize(build), new UTF8Encoding(false));
         }
     }
 }

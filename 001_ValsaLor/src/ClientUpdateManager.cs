@@ -407,7 +407,7 @@ namespace ValsaLor
         public static int RunSelfTest()
         {
             string payload = UpdateSecurity.PackagePayload("3.0.0", "delta", "2.2.0", new string('0', 64), 10L, "https://dorvira.example/downloads/test.zip");
-            const string Signature = "Dh7l0xxICoy2lVeIp/lgg3nxnIJWAe8LSr8FxKP/GwQ0rnJ88/4mt9bolajtP0u2AEX8EC5mIGnkLMdI3nJDCTAcu4baVWMRw/3oBVt9EReQ7an6HLFU67H1hoTJP0QYEdSsByX+PiX0JZLrErGQL0xAUbQLko/xhOfHRla4xyr36mk1GrBf8O9eGKrNIdKsP424Y9h5FxdULTUc2BuYVVutE6H1xccUUhb/qaWBXi109/K/TH3FVZV98E56LOREoDzP0UC1qSSxQajXihYbpu+bfZS2V5J+bAh3+RgLG7RrRg/7KKlfRwKECGTDWBinLGm/sAzGTIto2bjwj38hmYHRMOx625P8MetVEV0kWdmepTHKjvPJInXh3oAiJWHV+ylf16w/VIh+z9PCmHu9caC6ZzDT/V+474Ok7rMUxG16q66sb589+Bdq6NS8fvdycAOhn6VezHzB6rzcfXjcpZQDTFY90wI8YFrAaZASAHsCVDX5A79h3sTmlaMO8wH5";
+            const string Signature = "rsJkCmmhBqQyI7tVAsHpg3wZ7G2lRNpcvKULEG3IpKd0M8onPRyXTlqqKuX0cudcv2ePfldg5HB0t1Dhw8uQAJ/6hKLf0/NU3cby51P99EFXgm1QZo3sgYmIPSqUf6voAzPBTUBCmgxCO7DdzH9uDrg/EN4C7S+0OZ17q+apDwqWhLvVYjcC1t+AicZJrpHYJ9VlCd7uiD3EIqV3KLFALwagREBCBG2Ok4IUfQlm489LSfTbXE/T6iNvWy8wff6G3o2z5F45t8CbpBtbxJGk6chd9uoPRWa51YHNGgCfFJmfN2Pn9eNde8M9h4YFNAdWLUoUpXtYe4buSd/Y/kRU79bz3dsblRa2fJkecxNCLO4r1Fsf30PUBrkEzEsk6sKUjkm4F8LmIkZjG4bBeSxMLTZrwqhCLij0dmI9yldErM3RyxGtmv+ZtLPkzA/mPtHOBbfKQA9ydPxN3TQmnJ/1ycsl74T1UZI/hwzpijnvywtI5PzOE2WyUK5d6EWHkjCU";
             if (!UpdateSecurity.Verify(payload, Signature)) throw new InvalidOperationException("Valid update signature was rejected.");
             if (UpdateSecurity.Verify(payload + "tampered", Signature)) throw new InvalidOperationException("Tampered update signature was accepted.");
             string packagePayloadV2 = UpdateSecurity.PackagePayloadV2(

@@ -1,6 +1,5 @@
 using Microsoft.Win32;
 using System.IO.Compression;
-using DorviRaLicense;
 using System.Collections.Generic;
 using System.ComponentModel;
 using DorviRaUpdate;
