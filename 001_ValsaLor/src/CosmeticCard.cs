@@ -26,7 +26,7 @@ namespace ValsaLor
         {
             this.profile = profile;
             Size = new Size(420, 196);
-            Margin = new Padding(0, 0, 14, 14);
+            Margin = new Padding(0, 0, 12, 14);
             BackColor = selected ? Color.FromArgb(24, 36, 46) : Color.FromArgb(20, 25, 31);
             ForeColor = Color.FromArgb(240, 244, 247);
 
