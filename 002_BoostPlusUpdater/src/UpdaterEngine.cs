@@ -307,7 +307,11 @@ namespace BoostPlusUpdater {
             if (job.source_pid <= 0) return;
             try {
                 using (var process = Process.GetProcessById(job.source_pid)) {
-                    if (!process.WaitForExit(45000)) throw new IOException("Launcher не закрылся за 45 секунд.");
+                    // HasExited is polled: under Mono WaitForExit does not wait for a process
+                    // that is not this one's child, and the launcher is the updater's parent.
+                    var deadline = DateTime.UtcNow.AddSeconds(45);
+                    while (!process.HasExited && DateTime.UtcNow < deadline) System.Threading.Thread.Sleep(100);
+                    if (!process.HasExited) throw new IOException("Launcher не закрылся за 45 секунд.");
                 }
             } catch (ArgumentException) {
             }
