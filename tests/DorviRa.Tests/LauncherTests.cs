@@ -79,11 +79,11 @@ namespace DorviRa.Tests
                 string registry = File.ReadAllText(Path.Combine(data, "BoostPlus", "build-registry.json"));
                 Assert.Contains("\"active_product_id\":\"sample-cs16\"", registry);
                 Assert.Contains(root, registry);
-                Assert.Single(ProcessesWith(Path.Combine(central, "ValsaLor.exe")));
+                Assert.Single(TestSupport.ProcessesWith(Path.Combine(central, "ValsaLor.exe")));
             }
             finally
             {
-                foreach (int id in ProcessesWith(data)) System.Diagnostics.Process.GetProcessById(id).Kill();
+                TestSupport.KillProcessesWith(data);
             }
         }
 
@@ -110,20 +110,6 @@ namespace DorviRa.Tests
                     process.Kill();
                 }
             }
-        }
-
-        private static IEnumerable<int> ProcessesWith(string text)
-        {
-            var found = new List<int>();
-            foreach (string folder in Directory.GetDirectories("/proc"))
-            {
-                int id;
-                if (!int.TryParse(Path.GetFileName(folder), out id)) continue;
-                try { if (File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(text)) found.Add(id); }
-                catch (IOException) { }
-                catch (UnauthorizedAccessException) { }
-            }
-            return found;
         }
 
         [Fact]

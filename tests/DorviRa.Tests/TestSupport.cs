@@ -99,15 +99,14 @@ namespace DorviRa.Tests
         }
 
         /// <summary>
-        /// Waits for a window whose title matches the pattern, then presses Enter in it. Used for
-        /// the message boxes the programs show. Mono passes only ASCII arguments intact, so the
-        /// pattern is ASCII.
+        /// Waits for a window whose title matches the pattern (a button's title is its text),
+        /// focuses it and presses Enter: that closes a message box or clicks its button.
         /// </summary>
         public static void PressEnterIn(string title, Process process)
         {
-            for (int i = 0; i < 200 && !process.HasExited; i++)
+            for (int i = 0; i < 300 && !process.HasExited; i++)
             {
-                string id = Xdotool("search --name \"" + title + "\"").Split('\n').FirstOrDefault(line => line.Length > 0);
+                string id = Xdotool("search --name '" + title + "'").Split('\n').FirstOrDefault(line => line.Length > 0);
                 if (id != null)
                 {
                     Xdotool("windowfocus --sync " + id);
@@ -119,13 +118,78 @@ namespace DorviRa.Tests
             Assert.True(false, "no window: " + title);
         }
 
+        /// <summary>
+        /// Clicks at a point of the first window whose title matches the pattern. Controls are
+        /// found by their place: xdotool does not match their non-Latin titles.
+        /// </summary>
+        public static void ClickIn(string title, int x, int y, Process process)
+        {
+            for (int i = 0; i < 300 && !process.HasExited; i++)
+            {
+                string id = Xdotool("search --name '" + title + "'").Split('\n').FirstOrDefault(line => line.Length > 0);
+                if (id != null)
+                {
+                    Thread.Sleep(500);
+                    Xdotool("mousemove --window " + id + " --sync " + x + " " + y + " click 1");
+                    return;
+                }
+                Thread.Sleep(150);
+            }
+            Assert.True(false, "no window: " + title);
+        }
+
+        /// <summary>
+        /// Mono passes only ASCII arguments intact, so the command goes through a script file.
+        /// </summary>
         private static string Xdotool(string arguments)
         {
-            using (Process process = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            string script = Path.Combine(Path.GetTempPath(), "DorviRaTests", "xdotool.sh");
+            File.WriteAllText(script, "xdotool " + arguments + "\n", new UTF8Encoding(false));
+            using (Process process = Process.Start(new ProcessStartInfo("sh", script) { UseShellExecute = false, RedirectStandardOutput = true }))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
                 return output;
+            }
+        }
+
+        /// <summary>
+        /// Waits until the condition holds, for at most the given time.
+        /// </summary>
+        public static bool WaitFor(Func<bool> condition, int timeoutMs = 90000)
+        {
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeoutMs; Thread.Sleep(200))
+            {
+                try { if (condition()) return true; }
+                catch (IOException) { }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Ids of the processes whose command line holds the text.
+        /// </summary>
+        public static List<int> ProcessesWith(string text)
+        {
+            var found = new List<int>();
+            foreach (string folder in Directory.GetDirectories("/proc"))
+            {
+                int id;
+                if (!int.TryParse(Path.GetFileName(folder), out id)) continue;
+                try { if (File.ReadAllText(Path.Combine(folder, "cmdline")).Contains(text)) found.Add(id); }
+                catch (IOException) { }
+                catch (UnauthorizedAccessException) { }
+            }
+            return found;
+        }
+
+        public static void KillProcessesWith(string text)
+        {
+            foreach (int id in ProcessesWith(text))
+            {
+                try { Process.GetProcessById(id).Kill(); }
+                catch (ArgumentException) { }
+                catch (InvalidOperationException) { }
             }
         }
 
