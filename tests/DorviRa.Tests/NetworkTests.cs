@@ -91,7 +91,7 @@ namespace DorviRa.Tests
                     var central = StartLauncherAndClick(root, data, UpdatesX, SecondRowY);
                     TestSupport.PressEnterIn("^Yes$", central);
                     string marker = Path.Combine(root, ".boostplus", "client-version.txt");
-                    Assert.True(TestSupport.WaitFor(() => File.Exists(marker) && Relaunched(root, data, central) != 0));
+                    TestSupport.WaitFor(() => File.Exists(marker) && Relaunched(root, data, central) != 0);
                     Assert.Equal("1.1.0", File.ReadAllText(marker).Trim());
                     Assert.Equal("1.1.0", BuildDescriptor.FromRoot(root).Version);
                     Assert.True(File.Exists(Path.Combine(root, "cstrike", "userconfig.cfg")));
@@ -122,7 +122,7 @@ namespace DorviRa.Tests
                     var process = StartLauncherAndClick(root, data, UpdatesX, SecondRowY);
                     TestSupport.PressEnterIn("^Yes$", process);
                     string marker = Path.Combine(central, ".boostplus", "launcher-version.txt");
-                    Assert.True(TestSupport.WaitFor(() => File.Exists(marker) && Relaunched(root, data, process) != 0));
+                    TestSupport.WaitFor(() => File.Exists(marker) && Relaunched(root, data, process) != 0);
                     Assert.Equal("3.1.1", File.ReadAllText(marker).Trim());
                     Assert.Equal("3.1.1", File.ReadAllText(Path.Combine(central, "release-notes.txt")));
                     Assert.False(File.Exists(Path.Combine(root, ".boostplus", "client-version.txt")));
@@ -150,7 +150,7 @@ namespace DorviRa.Tests
                 try
                 {
                     var before = StartLauncherAndClick(root, data, RepairX, SecondRowY);
-                    Assert.True(TestSupport.WaitFor(() => File.Exists(portrait) && Relaunched(root, data, before) != 0));
+                    TestSupport.WaitFor(() => File.Exists(portrait) && Relaunched(root, data, before) != 0);
                     Assert.Equal(good, File.ReadAllText(config));
                     Assert.False(File.Exists(Path.Combine(root, "cstrike", "obsolete.cfg")));
 

@@ -34,14 +34,14 @@ namespace DorviRa.Tests
                 " --Kestrel:Certificates:Default:Path=" + tls + "/localhost.crt --Kestrel:Certificates:Default:KeyPath=" + tls + "/localhost.key" +
                 " --Logging:LogLevel:Default=Warning")
             { UseShellExecute = false });
-            Assert.True(TestSupport.WaitFor(() =>
+            TestSupport.WaitFor(() =>
             {
                 using (var client = new TcpClient())
                 {
                     try { client.Connect("localhost", port); return true; }
                     catch (SocketException) { return false; }
                 }
-            }, 30000), "the stand-in server did not start");
+            }, 30000);
         }
 
         /// <summary>

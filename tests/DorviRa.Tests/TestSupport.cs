@@ -154,16 +154,17 @@ namespace DorviRa.Tests
         }
 
         /// <summary>
-        /// Waits until the condition holds, for at most the given time.
+        /// Waits until the condition holds, for at most the given time; else fails naming the
+        /// windows on screen.
         /// </summary>
-        public static bool WaitFor(Func<bool> condition, int timeoutMs = 90000)
+        public static void WaitFor(Func<bool> condition, int timeoutMs = 90000)
         {
             for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < timeoutMs; Thread.Sleep(200))
             {
-                try { if (condition()) return true; }
+                try { if (condition()) return; }
                 catch (IOException) { }
             }
-            return false;
+            Assert.True(false, "timed out; windows: " + Xdotool("search --name . | while read w; do xdotool getwindowname $w; done").Replace('\n', '|'));
         }
 
         /// <summary>
