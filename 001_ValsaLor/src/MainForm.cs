@@ -231,7 +231,8 @@ namespace ValsaLor
         private void ShowError(Exception ex)
         {
             status.Text = "Операция не выполнена.";
-            MessageBox.Show(this, ex.Message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            string message = ex is System.Net.WebException ? "Сервер обновлений недоступен: " + ex.Message : ex.Message;
+            MessageBox.Show(this, message, Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 }
