@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
 
@@ -102,9 +101,7 @@ namespace ValsaLor
 
         public static string ComputeSha256(string path)
         {
-            using (FileStream stream = File.OpenRead(path))
-            using (SHA256 sha = SHA256.Create())
-                return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", string.Empty).ToLowerInvariant();
+            return DorviRaUpdate.UpdateSecurity.FileSha256(path);
         }
 
         /// <summary>
