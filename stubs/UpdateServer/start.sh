@@ -2,7 +2,7 @@
 # Starts the stand-in update server on https://localhost:PORT (default 7443), serving ./data.
 # Usage: start.sh [PORT] [--data DIR]   |   start.sh --setup-only
 # At the first start it makes a CA and a certificate for DNS:localhost with openssl and puts the
-# CA into the system store (update-ca-certificates; Debian's hook hands it on to Mono). Nothing of
+# CA into the system store (update-ca-certificates) and Mono's (cert-sync). Nothing of
 # it is committed: it lives in $DORVIRA_STANDIN_TLS (default /var/tmp/dorvira-standin-tls).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
@@ -18,7 +18,9 @@ if [ ! -f "$tls/localhost.key" ] || ! cmp -s "$tls/ca.crt" "$store"; then
   openssl x509 -req -in "$tls/localhost.csr" -CA "$tls/ca.crt" -CAkey "$tls/ca.key" -CAcreateserial \
     -days 3650 -extfile "$tls/ext.cnf" -out "$tls/localhost.crt" 2>/dev/null
   cp "$tls/ca.crt" "$store"
-  update-ca-certificates >/dev/null 2>&1
+  update-ca-certificates --fresh >/dev/null 2>&1
+  # Mono keeps its own copy of the store; the hook does not always refresh it.
+  if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt; fi
 fi
 dotnet build "$here" -c Release -v q -nologo >/dev/null
 [ "${1:-}" = "--setup-only" ] && exit 0
