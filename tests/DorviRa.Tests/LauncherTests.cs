@@ -67,7 +67,6 @@ namespace DorviRa.Tests
             string data = TestSupport.TempDirectory("data");
             try
             {
-                // The central copy inherits the output pipes, so only the exit is awaited.
                 using (var process = TestSupport.Start(Path.Combine(root, "ValsaLor.exe"), string.Empty, root, data))
                 {
                     Assert.True(process.WaitForExit(60000));

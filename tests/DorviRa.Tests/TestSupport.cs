@@ -68,14 +68,18 @@ namespace DorviRa.Tests
             }
         }
 
-        public static Process Start(string exe, string arguments, string workingDirectory, string dataHome, IDictionary<string, string> environment = null)
+        /// <summary>
+        /// Output is captured only when asked: a launcher that outlives the test would die writing
+        /// to a pipe nobody reads any more.
+        /// </summary>
+        public static Process Start(string exe, string arguments, string workingDirectory, string dataHome, IDictionary<string, string> environment = null, bool captureOutput = false)
         {
             var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments)
             {
                 WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(exe),
                 UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
+                RedirectStandardOutput = captureOutput,
+                RedirectStandardError = captureOutput
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["XDG_DATA_HOME"] = dataHome ?? TempDirectory("data");
@@ -88,7 +92,7 @@ namespace DorviRa.Tests
         /// </summary>
         public static int Run(string exe, string arguments, out string output, string workingDirectory = null, string dataHome = null, IDictionary<string, string> environment = null, int timeoutMs = 180000)
         {
-            using (Process process = Start(exe, arguments, workingDirectory, dataHome, environment))
+            using (Process process = Start(exe, arguments, workingDirectory, dataHome, environment, true))
             {
                 var error = process.StandardError.ReadToEndAsync();
                 output = process.StandardOutput.ReadToEnd();
