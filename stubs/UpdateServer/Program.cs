@@ -40,9 +40,12 @@ app.MapGet("/api/v1/client/catalog", (HttpRequest request, string channel) =>
     }, json);
 });
 
-app.MapGet("/builds/{id}", (string id) => BuildIds().Contains(id)
-    ? Results.Content("<!doctype html><meta charset=utf-8><title>" + BuildInfo(id).title + "</title><h1>" + BuildInfo(id).title + "</h1><p>" + BuildInfo(id).description + "</p>", "text/html; charset=utf-8")
-    : Results.NotFound());
+app.MapGet("/builds/{id}", (string id) =>
+{
+    if (!BuildIds().Contains(id)) return Results.NotFound();
+    var info = BuildInfo(id);
+    return Results.Content("<!doctype html><meta charset=utf-8><title>" + info.title + "</title><h1>" + info.title + "</h1><p>" + info.description + "</p>", "text/html; charset=utf-8");
+});
 
 app.MapGet("/api/v1/client/builds/{id}/install", (HttpRequest request, string id, string channel) =>
 {
@@ -172,7 +175,7 @@ List<string> Deletes(string id, Version version) =>
     Versions(Path.Combine(data, "builds", id)).Where(value => value <= version).SelectMany(value => VersionDeletes(id, value)).Distinct().ToList();
 
 List<string> VersionDeletes(string id, Version version) =>
-    BuildInfo(id).versions != null && BuildInfo(id).versions.TryGetValue(version.ToString(), out var info) && info.delete != null ? info.delete : new List<string>();
+    BuildInfo(id).versions?.GetValueOrDefault(version.ToString())?.delete ?? new List<string>();
 
 List<Version> Versions(string folder) => !Directory.Exists(folder) ? new List<Version>() :
     Directory.GetDirectories(folder).Select(path => Version.TryParse(Path.GetFileName(path), out var value) ? value : null).Where(value => value != null).OrderBy(value => value).ToList();
