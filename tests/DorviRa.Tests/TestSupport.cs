@@ -103,23 +103,28 @@ namespace DorviRa.Tests
         }
 
         /// <summary>
-        /// Waits for a window whose title matches the pattern (a button's title is its text),
-        /// focuses it and presses Enter: that closes a message box or clicks its button.
+        /// Waits for a window on screen whose title matches the pattern (a button's title is its
+        /// text), focuses it and presses Enter: that closes a message box or clicks its button.
+        /// A window listed before it takes keys loses the key, so Enter is pressed again while the
+        /// window is still there.
         /// </summary>
         public static void PressEnterIn(string title, Process process)
         {
-            for (int i = 0; i < 300 && !process.HasExited; i++)
+            bool pressed = false;
+            for (var watch = Stopwatch.StartNew(); watch.ElapsedMilliseconds < 45000 && !process.HasExited; )
             {
-                string id = Xdotool("search --name '" + title + "'").Split('\n').FirstOrDefault(line => line.Length > 0);
-                if (id != null)
+                string id = Xdotool("search --onlyvisible --name '" + title + "'").Split('\n').FirstOrDefault(line => line.Length > 0);
+                if (id == null)
                 {
-                    Xdotool("windowfocus --sync " + id);
-                    Xdotool("key Return");
-                    return;
+                    if (pressed) return;
+                    Thread.Sleep(150);
+                    continue;
                 }
-                Thread.Sleep(150);
+                Xdotool("windowfocus --sync " + id + " key Return");
+                pressed = true;
+                Thread.Sleep(1000);
             }
-            Assert.True(false, "no window: " + title);
+            Assert.True(pressed, "no window: " + title);
         }
 
         /// <summary>
