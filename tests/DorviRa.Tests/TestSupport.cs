@@ -106,7 +106,7 @@ namespace DorviRa.Tests
         /// Waits for a window on screen whose title matches the pattern (a button's title is its
         /// text), focuses it and presses Enter: that closes a message box or clicks its button.
         /// A window listed before it takes keys loses the key, so Enter is pressed again while the
-        /// window is still there.
+        /// window is still there; it fails if the window stays.
         /// </summary>
         public static void PressEnterIn(string title, Process process)
         {
@@ -124,7 +124,7 @@ namespace DorviRa.Tests
                 pressed = true;
                 Thread.Sleep(1000);
             }
-            Assert.True(pressed, "no window: " + title);
+            Assert.True(pressed && process.HasExited, (pressed ? "window stayed: " : "no window: ") + title);
         }
 
         /// <summary>
