@@ -320,13 +320,19 @@ namespace BoostPlusUpdater {
         private void EnsureGameClosed() {
             // Only an "hl" process whose executable lies under root blocks the update. Processes
             // whose module path cannot be read are ignored; the IOException is not caught here.
-            foreach (var process in Process.GetProcessesByName("hl")) {
-                try {
-                    var path = Path.GetFullPath(process.MainModule.FileName);
-                    if (path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                        throw new IOException("Закройте Counter-Strike перед обновлением клиента.");
-                } catch (Win32Exception) {
+            var processes = Process.GetProcessesByName("hl");
+            try {
+                foreach (var process in processes) {
+                    try {
+                        var path = Path.GetFullPath(process.MainModule.FileName);
+                        if (path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                            throw new IOException("Закройте Counter-Strike перед обновлением клиента.");
+                    } catch (Win32Exception) {
+                    }
                 }
+            } finally {
+                // Every Process object is disposed, also when the loop throws.
+                foreach (var process in processes) process.Dispose();
             }
         }
 
@@ -347,12 +353,18 @@ namespace BoostPlusUpdater {
                 UseShellExecute = detached,
                 CreateNoWindow = !detached
             };
-            var process = Process.Start(start);
-            // Process.Start can return null, for example when the shell hands off to an existing
-            // process.
-            if (process == null) throw new InvalidOperationException("Не удалось запустить launcher helper.");
-            if (!detached && !process.WaitForExit(30000)) throw new TimeoutException("Launcher helper не завершился вовремя.");
-            if (!detached && process.ExitCode != 0) throw new InvalidOperationException("Launcher helper завершился с ошибкой.");
+            using (var process = Process.Start(start)) {
+                // Process.Start can return null, for example when the shell hands off to an existing
+                // process.
+                if (process == null) throw new InvalidOperationException("Не удалось запустить launcher helper.");
+                // A helper that runs past the limit is killed, so it does not go on changing files
+                // while the update is aborted.
+                if (!detached && !process.WaitForExit(30000)) {
+                    try { process.Kill(); } catch (InvalidOperationException) { }
+                    throw new TimeoutException("Launcher helper не завершился вовремя.");
+                }
+                if (!detached && process.ExitCode != 0) throw new InvalidOperationException("Launcher helper завершился с ошибкой.");
+            }
         }
 
         private void PrepareCosmeticsForUpdate() {
