@@ -265,7 +265,7 @@ namespace ValsaLor
             // "FILES ·" badge.
             CosmeticProfile profile = Profile(id, category, name, description, "FILES · LOCAL IMPORT", accent, false, settings);
             profile.IsImport = true;
-            profile.SourceUrl = string.Empty;
+            profile.SourceUrl = sourceUrl;
             return profile;
         }
 
@@ -350,7 +350,8 @@ namespace ValsaLor
         {
             // Trailing separators are trimmed so SafeCatalogPath can append exactly one. Example:
             // "C:\game\" becomes "C:\game", and the required prefix is "C:\game\". A drive root
-            // "C:\" trims to "C:" and still yields the prefix "C:\".
+            // "C:\" trims to "C:" and still yields the prefix "C:\"; SafeCatalogPath combines under
+            // "C:\" too, never the drive-relative "C:".
             string root = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             // The cache key ignores case, matching how Windows paths resolve, so one manifest file
             // loads once.
@@ -422,7 +423,7 @@ namespace ValsaLor
         {
             // GetFullPath collapses ".." segments, and Combine returns a rooted relative path
             // as-is, so both cases are caught by the prefix test.
-            string path = Path.GetFullPath(Path.Combine(root, relative));
+            string path = Path.GetFullPath(Path.Combine(root + Path.DirectorySeparatorChar, relative));
             // The appended separator stops a sibling such as "C:\game2" matching root "C:\game". A
             // path equal to the root itself also fails.
             if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))

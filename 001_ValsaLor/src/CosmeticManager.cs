@@ -171,11 +171,12 @@ namespace ValsaLor
             {
                 throw new InvalidDataException("Пакет содержит повторяющиеся пути файлов.");
             }
-            // The accepted files are copied into the state folder before installing, so
-            // ReapplyAfterUpdate can reinstall them without the original folder. Each import
-            // replaces the whole cache for its category.
-            CacheImportedMappings(profile.Category, mappings);
+            // The accepted files are copied into the state folder once they are installed, so
+            // ReapplyAfterUpdate can reinstall them without the original folder and a refused
+            // import keeps the cache of the installed one. Each import replaces the whole cache
+            // for its category.
             ApplyMappings(profile, mappings);
+            CacheImportedMappings(profile.Category, mappings);
         }
 
         private void CacheImportedMappings(string category, List<CosmeticFileMapping> mappings)
@@ -674,7 +675,7 @@ namespace ValsaLor
                 throw new InvalidDataException("Пакет содержит небезопасный путь: " + relative);
             }
             string baseFull = Path.GetFullPath(baseDirectory).TrimEnd(Path.DirectorySeparatorChar);
-            string combined = Path.GetFullPath(Path.Combine(baseFull, normalized));
+            string combined = Path.GetFullPath(Path.Combine(baseFull + Path.DirectorySeparatorChar, normalized));
             if (!combined.Equals(baseFull, StringComparison.OrdinalIgnoreCase)
                 && !combined.StartsWith(baseFull + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {

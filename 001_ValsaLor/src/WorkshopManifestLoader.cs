@@ -48,7 +48,7 @@ namespace ValsaLor
         public static WorkshopManifestBundle Load(string rootPath, string manifestRelative)
         {
             string root = Path.GetFullPath(rootPath).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            string manifestPath = Path.GetFullPath(Path.Combine(root, CheckRelative(manifestRelative)));
+            string manifestPath = Path.GetFullPath(Path.Combine(root + Path.DirectorySeparatorChar, CheckRelative(manifestRelative)));
             if (!File.Exists(manifestPath) || new FileInfo(manifestPath).Length > 1024 * 1024)
                 throw new InvalidDataException("Проверенный манифест мастерской не найден: " + manifestRelative);
             string packFolder = Path.GetDirectoryName(manifestPath);
