@@ -97,8 +97,7 @@ namespace ValsaLor
         public static CosmeticProfile Find(string profileId)
         {
             string normalized = NormalizeProfileId(profileId);
-            CosmeticProfile profile = Profiles.FirstOrDefault(item => item.Id.Equals(normalized, StringComparison.OrdinalIgnoreCase));
-            return profile;
+            return Profiles.FirstOrDefault(item => item.Id.Equals(normalized, StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
