@@ -387,11 +387,11 @@ namespace ValsaLor
                 return false;
             }
             string normalized = relative.Replace('/', '\\').TrimStart('\\').ToLowerInvariant();
-            if (category == "players")
+            if (category == CosmeticCatalog.Players)
             {
                 return normalized.StartsWith(@"models\player\") || normalized.StartsWith(@"gfx\vgui\");
             }
-            if (category == "weapons")
+            if (category == CosmeticCatalog.Weapons)
             {
                 // Only .wav files are accepted under sound\weapons, even though other extensions
                 // are allowed globally.
@@ -408,11 +408,11 @@ namespace ValsaLor
                 // models, or lie under models\shield.
                 return file.StartsWith("v_") || file.StartsWith("p_") || file.StartsWith("w_") || normalized.StartsWith(@"models\shield\");
             }
-            if (category == "audio")
+            if (category == CosmeticCatalog.Audio)
             {
                 return normalized.StartsWith(@"sound\") && extension.Equals(".wav", StringComparison.OrdinalIgnoreCase);
             }
-            return category == "graphics" && (normalized.StartsWith(@"gfx\") || normalized.StartsWith(@"sprites\") || normalized.StartsWith(@"resource\"));
+            return category == CosmeticCatalog.Graphics && (normalized.StartsWith(@"gfx\") || normalized.StartsWith(@"sprites\") || normalized.StartsWith(@"resource\"));
         }
 
         public void RestoreAll()

@@ -19,7 +19,7 @@ namespace ValsaLor
         private Label headerTitle;
         private Label headerSubtitle;
         private readonly Dictionary<string, Button> categoryButtons = new Dictionary<string, Button>();
-        private string selectedCategory = "players";
+        private string selectedCategory = CosmeticCatalog.Players;
         private bool operationInProgress;
 
         /// <summary>
@@ -89,7 +89,7 @@ namespace ValsaLor
             // shown the panel has no real width, and ResizeCards skips any width under 300.
             Shown += delegate
             {
-                ShowCategory("players", true);
+                ShowCategory(CosmeticCatalog.Players, true);
                 ResizeResponsiveLayout();
             };
             Resize += delegate { ResizeResponsiveLayout(); };
@@ -427,7 +427,7 @@ namespace ValsaLor
         /// </summary>
         internal void RunLayoutSelfTest()
         {
-            ShowCategory("players", true);
+            ShowCategory(CosmeticCatalog.Players, true);
             Size[] sizes =
             {
                 new Size(980, 620), new Size(1120, 700), new Size(1280, 720), new Size(2560, 1440),
