@@ -28,7 +28,7 @@ namespace DorviRa.Tests
         private const string Configuration = "Release";
 #endif
         public static readonly string RepoRoot = FindRepoRoot();
-        public static readonly string LauncherOutput = Path.Combine(RepoRoot, "001_ValsaLor", "bin", Configuration, "net48");
+        public static readonly string LauncherOutput = Path.Combine(RepoRoot, "ValsaLor", "bin", Configuration, "net48");
         public static readonly string Launcher = Path.Combine(LauncherOutput, "ValsaLor.exe");
         public static readonly string Updater = Path.Combine(LauncherOutput, "DorviRaUpdater.exe");
         public static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 64 * 1024 * 1024 };
@@ -36,7 +36,7 @@ namespace DorviRa.Tests
         private static string FindRepoRoot()
         {
             string directory = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(directory, "001_ValsaLor"))) directory = Path.GetDirectoryName(directory.TrimEnd('/'));
+            while (!Directory.Exists(Path.Combine(directory, "ValsaLor"))) directory = Path.GetDirectoryName(directory.TrimEnd('/'));
             return directory;
         }
 
